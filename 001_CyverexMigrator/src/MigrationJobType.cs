@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace Cyverex.Migrator
+{
+    /// <summary>
+    /// Unspecified is the default value, 0.
+    /// </summary>
+    public enum MigrationJobType
+    {
+        Unspecified,
+        ExchangeHybrid,
+    }
+}

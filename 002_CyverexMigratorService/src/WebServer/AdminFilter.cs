@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Security.Principal;
+using System.Net.Http;
+using System.Net;
+using System.Web.Http.Filters;
+using System.Web.Http.Controllers;
+
+namespace Cyverex.Migrator.Service.WebServer {
+    /// <summary>
+    /// Lets a request through only when its Windows identity belongs to the local built-in
+    /// Administrators group; anything else gets 403.
+    /// </summary>
+    class AdminFilter : IAuthorizationFilter {
+        public bool AllowMultiple { get { return false; } }
+
+        /// <summary>
+        /// On denial the continuation is never called, so the action never runs; the 403 is both
+        /// set on the context and returned.
+        /// </summary>
+        public async Task<HttpResponseMessage> ExecuteAuthorizationFilterAsync(HttpActionContext actionContext, CancellationToken cancellationToken, Func<Task<HttpResponseMessage>> continuation) {
+            if (IsAllowed(actionContext.RequestContext.Principal as WindowsPrincipal)) {
+                return await continuation();
+            }
+            var response = actionContext.Request.CreateErrorResponse(HttpStatusCode.Forbidden, "Access is denied");
+            actionContext.Response = response;
+            return response;
+        }
+
+        private bool IsAllowed(WindowsPrincipal principal) {
+            // Requests not authenticated as a Windows principal, such as anonymous or claims-only
+            // ones, are refused here.
+            if (principal == null) {
+                return false;
+            }
+
+            var identity = principal.Identity as WindowsIdentity;
+            if (identity == null) {
+                return false;
+            }
+
+            // Built-in Administrators is a local SID, so no domain SID is needed.
+            var administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            return identity.Groups.Contains(administratorsSid);
+        }
+    }
+}
