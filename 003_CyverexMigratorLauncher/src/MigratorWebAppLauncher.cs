@@ -29,13 +29,23 @@ namespace Cyverex.Migrator.Launcher
         static void Main(string[] args)
         {
             // UseShellExecute lets the shell hand the URL to the default browser.
-            Process.Start(new ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             { 
                 UseShellExecute = true,
                 Verb = @"open",
                 WindowStyle = ProcessWindowStyle.Normal,
                 FileName = GetLauncherPreferredUrl()
-            });
+            };
+            try
+            {
+                Process.Start(startInfo);
+            }
+            catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono's shell execute finds xdg-open but then reports the URL as a missing file,
+                // so the URL is handed to xdg-open directly.
+                Process.Start("xdg-open", startInfo.FileName);
+            }
         }
     }
 }

@@ -150,6 +150,27 @@ namespace Cyverex.Migrator.ExchangeHybrid
             }
         }
 
+        /// <summary>
+        /// Replaces the batch's member list and planned start; an unknown id throws like the form
+        /// above.
+        /// </summary>
+        public void ModifyPendingBatch(Guid batchID, string[] emailAddresses, DateTime? plannedStartTime)
+        {
+            lock (pendingBatches)
+            {
+                var pendingBatch = pendingBatches.Find(t => t.BatchId == batchID);
+                if (pendingBatch == null)
+                {
+                    throw new FileNotFoundException();
+                }
+
+                pendingBatch.EmailAddresses = (string[])emailAddresses.Clone();
+                pendingBatch.PlannedStartTime = plannedStartTime;
+
+                StorePendingBatches();
+            }
+        }
+
         public PendingBatchConfiguration GetPendingBatch(Guid batchID)
         {
             lock (pendingBatches)

@@ -76,10 +76,10 @@ namespace Cyverex.Migrator.Service.Api {
             // An unknown or missing type leaves UserType unset, so the query is not restricted to
             // either kind.
             if (String.Equals(type, "exchonline", StringComparison.OrdinalIgnoreCase)) {
-                query.UserType = ExchangeHybridMailUserType.ExchangeRemote;
+                query.UserType = ExchangeHybridMailUserType.ExchangeOnline;
             }
             else if (String.Equals(type, "exchonprem", StringComparison.OrdinalIgnoreCase)) {
-                query.UserType = ExchangeHybridMailUserType.ExchangeLocal;
+                query.UserType = ExchangeHybridMailUserType.OnPremises;
             }
 
             if (query != null && filter != null) {
@@ -90,7 +90,7 @@ namespace Cyverex.Migrator.Service.Api {
             foreach (var hybridUser in ServiceApp.SyncEngine.QueryMailUsers(query)) {
                 // On-premises results skip users already in a batch cache, so they cannot be added
                 // to a second batch; online results are never filtered this way.
-                if (query.UserType != ExchangeHybridMailUserType.ExchangeLocal || !ServiceApp.SyncEngine.IsEmailInBatchCache(hybridUser.Email)) {
+                if (query.UserType != ExchangeHybridMailUserType.OnPremises || !ServiceApp.SyncEngine.IsEmailInBatchCache(hybridUser.Email)) {
                     result.Add(HybridMailUserToJson(hybridUser));
                 }
             }
@@ -100,10 +100,10 @@ namespace Cyverex.Migrator.Service.Api {
 
         Newtonsoft.Json.Linq.JObject HybridMailUserToJson(ExchangeHybridMailUser src) {
             var result = new Newtonsoft.Json.Linq.JObject();
-            if (src.Type == ExchangeHybridMailUserType.ExchangeRemote) {
+            if (src.Type == ExchangeHybridMailUserType.ExchangeOnline) {
                 result["type"] = "exchonline";
             }
-            else if (src.Type == ExchangeHybridMailUserType.ExchangeLocal) {
+            else if (src.Type == ExchangeHybridMailUserType.OnPremises) {
                 result["type"] = "exchonprem";
             }
             if (!String.IsNullOrEmpty(src.ParentCanonicalName)) {

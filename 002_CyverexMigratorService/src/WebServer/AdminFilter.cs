@@ -41,9 +41,9 @@ namespace Cyverex.Migrator.Service.WebServer {
                 return false;
             }
 
-            // Built-in Administrators is a local SID, so no domain SID is needed.
-            var administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            return identity.Groups.Contains(administratorsSid);
+            // Asked through the principal's built-in role, which Mono answers; its
+            // WindowsIdentity.Groups is not implemented.
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
     }
 }
