@@ -723,6 +723,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
             // query.LdapAttributeNames + all attributes required for ExchangeHybridMailUser
             var result = new ExchangeHybridMailUser();
 
+            result.Type = query.UserType;
             result.DN = LdapUtils.GetDNFromADsPath(src.Path);
             result.Email = TryGetAttrValue(src, "mail") as string;
             result.DisplayName = TryGetAttrValue(src, "displayName") as string;
