@@ -56,11 +56,7 @@ namespace Cyverex.Migrator
 
         public void UpdateActiveDirectoryConnectionSettings(ActiveDirectoryConnectionSettings settings)
         {
-            lock (stored)
-            {
-                stored.ActiveDirectory = KeepPassword(stored.ActiveDirectory, settings);
-                Store();
-            }
+            Update(() => stored.ActiveDirectory = KeepPassword(stored.ActiveDirectory, settings));
         }
 
         public ExchangeOnPremisesConnectionSettings GetExchangeOnPremisesConnectionSettings(bool hidePassword)
@@ -70,11 +66,7 @@ namespace Cyverex.Migrator
 
         public void UpdateExchangeOnPremisesConnectionSettings(ExchangeOnPremisesConnectionSettings settings)
         {
-            lock (stored)
-            {
-                stored.ExchangeOnPremises = KeepPassword(stored.ExchangeOnPremises, settings);
-                Store();
-            }
+            Update(() => stored.ExchangeOnPremises = KeepPassword(stored.ExchangeOnPremises, settings));
         }
 
         public ExchangeOnlineConnectionSettings GetExchangeOnlineConnectionSettings(bool hidePassword)
@@ -84,11 +76,7 @@ namespace Cyverex.Migrator
 
         public void UpdateExchangeOnlineConnectionSettings(ExchangeOnlineConnectionSettings settings)
         {
-            lock (stored)
-            {
-                stored.ExchangeOnline = KeepPassword(stored.ExchangeOnline, settings);
-                Store();
-            }
+            Update(() => stored.ExchangeOnline = KeepPassword(stored.ExchangeOnline, settings));
         }
 
         public SecuritySettings GetSecuritySettings()
@@ -101,11 +89,7 @@ namespace Cyverex.Migrator
 
         public void UpdateSecuritySettings(SecuritySettings settings)
         {
-            lock (stored)
-            {
-                stored.Security = Copy(settings);
-                Store();
-            }
+            Update(() => stored.Security = Copy(settings));
         }
 
         private T Read<T>(T section, bool hidePassword) where T : ConnectionSettings
@@ -139,9 +123,16 @@ namespace Cyverex.Migrator
             return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(settings));
         }
 
-        private void Store()
+        /// <summary>
+        /// Changes a section and rewrites the file, under the same lock as the reads.
+        /// </summary>
+        private void Update(Action change)
         {
-            File.WriteAllText(settingsFilePath, JsonConvert.SerializeObject(stored, Formatting.Indented));
+            lock (stored)
+            {
+                change();
+                File.WriteAllText(settingsFilePath, JsonConvert.SerializeObject(stored, Formatting.Indented));
+            }
         }
     }
 }
