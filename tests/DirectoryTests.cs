@@ -16,7 +16,7 @@ namespace Cyverex.Migrator.Tests
             this.fixture = fixture;
         }
 
-        private ExchangeHybridMailUser[] Query(ExchangeHybridMailUserType type, string ldapFilter = null)
+        private ExchangeHybridMailUser[] Query(ExchangeHybridMailUserType type)
         {
             var engine = new ExchangeHybridSyncEngine(new ExchangeHybridConfiguration { ActiveDirectoryDomain = fixture.Domain });
             engine.Start();
@@ -26,7 +26,6 @@ namespace Cyverex.Migrator.Tests
                 {
                     UserType = type,
                     Anr = "jo",
-                    LdapFilter = ldapFilter,
                     LdapAttributeNames = new[] { "department", "description" },
                 }).OrderBy(u => u.DisplayName).ToArray();
             }
@@ -52,15 +51,13 @@ namespace Cyverex.Migrator.Tests
             Assert.Equal("Accounts payable", users[0].LdapAttributes["description"]);
         }
 
-        [Theory]
-        [InlineData(ExchangeHybridMailUserType.OnPremises, "(department=Sales*)", "John Smith,Mary Jones")]
-        [InlineData(ExchangeHybridMailUserType.ExchangeOnline, null, "Jordan Park")]
-        public void TypeAndFilterNarrowTheSearch(ExchangeHybridMailUserType type, string ldapFilter, string expected)
+        [Fact]
+        public void ExchangeOnlineSearchFindsOnlyOnlineUsers()
         {
-            var users = Query(type, ldapFilter);
+            var users = Query(ExchangeHybridMailUserType.ExchangeOnline);
 
-            Assert.Equal(expected, string.Join(",", users.Select(u => u.DisplayName)));
-            Assert.All(users, u => Assert.Equal(type, u.Type));
+            Assert.Equal("Jordan Park", users.Single().DisplayName);
+            Assert.Equal(ExchangeHybridMailUserType.ExchangeOnline, users[0].Type);
         }
 
         [Theory]

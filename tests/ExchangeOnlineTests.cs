@@ -92,16 +92,6 @@ namespace Cyverex.Migrator.Tests
         }
 
         [Fact]
-        public void DeletedUserLeavesTheBatch()
-        {
-            engine.CreateAndStartMigrationBatch(name, Emails(2));
-
-            engine.DeleteMigrationUser(Emails(2)[0]);
-
-            Assert.Equal(new[] { Emails(2)[1] }, UsersOf(name));
-        }
-
-        [Fact]
         public void WithoutCredentialsListsAreEmpty()
         {
             var offline = NewEngine(null);

@@ -15,8 +15,7 @@ namespace Cyverex.Migrator.Tests
             // A browser command on PATH that records the URL it is given.
             var bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             var opened = Path.Combine(bin, "opened");
-            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
-            Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}.new' && mv '{opened}.new' '{opened}'\n");
 
             const string key = @"SOFTWARE\Cyverex\Cyverex Software | Office365Migrator";
             using (var launcherKey = Registry.LocalMachine.CreateSubKey(key))
@@ -26,10 +25,12 @@ namespace Cyverex.Migrator.Tests
             }
             try
             {
-                var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyverexMigratorLauncher.exe")) { UseShellExecute = false };
+                // Mono may miss the exit of a child process, so the test waits for the URL instead.
+                var launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "CyverexMigratorLauncher.exe");
+                var start = new ProcessStartInfo("sh", $"-c \"chmod +x xdg-open && exec mono '{launcher}'\"") { UseShellExecute = false, WorkingDirectory = bin };
                 start.EnvironmentVariables["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
-                Process.Start(start).WaitForExit();
-                for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                Process.Start(start);
+                for (int i = 0; i < 100 && !File.Exists(opened); i++)
                 {
                     Thread.Sleep(100);
                 }

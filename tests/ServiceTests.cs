@@ -41,13 +41,14 @@ namespace Cyverex.Migrator.Tests
         {
             var client = new HttpClient { BaseAddress = new Uri(Url) };
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(user + ":any")));
+            // Mono may hang at exit while a kept-alive connection is open.
+            client.DefaultRequestHeaders.ConnectionClose = true;
             return client;
         }
 
         public void Dispose()
         {
             app.Stop();
-            Directory.Dispose();
             for (int i = 0; i < savedFiles.Length; i++)
             {
                 File.Delete(savedFiles[i]);
@@ -89,7 +90,9 @@ namespace Cyverex.Migrator.Tests
             Assert.Equal("root", (string)Send(HttpMethod.Get, "api/sessions/current")["name"]);
             Assert.Equal("root", (string)Send(HttpMethod.Get, "api/sessions")[0]["name"]);
             Assert.Equal(HttpStatusCode.Forbidden, service.Client("nobody").GetAsync("api/sessions/current").Result.StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, new HttpClient().GetAsync(service.Url + "api/batches").Result.StatusCode);
+            var anonymous = new HttpClient();
+            anonymous.DefaultRequestHeaders.ConnectionClose = true;
+            Assert.Equal(HttpStatusCode.Unauthorized, anonymous.GetAsync(service.Url + "api/batches").Result.StatusCode);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace Cyverex.Migrator.Tests
 
         static string FindRepoRoot()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(TestHosts).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "CyverexMigrator.slnx")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -36,26 +36,31 @@ namespace Cyverex.Migrator.Tests
     }
 
     /// <summary>
-    /// Runs the directory stand-in (stubs/ldap) on its sample directory for one test class.
+    /// The directory stand-in (stubs/ldap) on its sample directory, one for the whole run. It
+    /// outlives the tests: Mono's directory connections can deadlock in their finalizers once the
+    /// server is gone, so it stops only after the test process has ended.
     /// </summary>
-    public sealed class LdapStandIn : IDisposable
+    public sealed class LdapStandIn
     {
-        private readonly Process process;
+        private static readonly Lazy<int> port = new Lazy<int>(Start);
 
-        public LdapStandIn()
+        public int Port => port.Value;
+
+        public string Domain => "127.0.0.1:" + Port;
+
+        private static int Start()
         {
-            Port = TestHosts.FreePort();
-            var folder = Path.Combine(TestHosts.RepoRoot, "stubs", "ldap");
-            process = Process.Start(new ProcessStartInfo("node", $"server.js sample.json {Port}")
+            int port = TestHosts.FreePort();
+            Process.Start(new ProcessStartInfo("sh", $"-c \"node server.js sample.json {port} & while kill -0 $PPID 2>/dev/null; do sleep 1; done; kill $! 2>/dev/null\"")
             {
-                WorkingDirectory = folder,
+                WorkingDirectory = Path.Combine(TestHosts.RepoRoot, "stubs", "ldap"),
                 UseShellExecute = false,
             });
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", Port)) return;
+                    using (new TcpClient("127.0.0.1", port)) return port;
                 }
                 catch (SocketException)
                 {
@@ -63,16 +68,6 @@ namespace Cyverex.Migrator.Tests
                 }
             }
             throw new TimeoutException("The directory stand-in did not start");
-        }
-
-        public int Port { get; }
-
-        public string Domain => "127.0.0.1:" + Port;
-
-        public void Dispose()
-        {
-            process.Kill();
-            process.Dispose();
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Cyverex.Migrator.Service.WebServer {
         private HttpConfiguration config = new HttpConfiguration();
         private HttpMessageInvoker invoker;
         private string virtualPathRoot;
-        private string pagePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "index.html");
+        private string pagePath = Path.Combine(Path.GetDirectoryName(typeof(ApiWebServer).Assembly.Location), "www", "index.html");
 
         public ApiWebServer(string url, IMigrationServiceConfiguration serviceConfig) {
             config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{id}", new { id = RouteParameter.Optional });
