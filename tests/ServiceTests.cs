@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using Cyverex.Migrator.ExchangeHybrid;
 using Cyverex.Migrator.Service;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -17,9 +18,8 @@ namespace Cyverex.Migrator.Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        private static readonly string ConfigFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Cyverex Software\Migrator\Config");
-        public static readonly string SettingsPath = Path.Combine(ConfigFolder, "settings.json");
-        private readonly string[] savedFiles = { SettingsPath, Path.Combine(ConfigFolder, "batches.json") };
+        public static readonly string SettingsPath = Path.Combine(PendingBatchManager.ConfigFolder, "settings.json");
+        private readonly string[] savedFiles = { SettingsPath, Path.Combine(PendingBatchManager.ConfigFolder, "batches.json") };
         private readonly string[] savedContents;
         private readonly ServiceApp app;
 

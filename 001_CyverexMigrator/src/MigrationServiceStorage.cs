@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
 using System.IO;
+using Cyverex.Migrator.ExchangeHybrid;
 
 namespace Cyverex.Migrator
 {
@@ -31,9 +32,8 @@ namespace Cyverex.Migrator
 
         public MigrationServiceStorage()
         {
-            string commonAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), @"Cyverex Software\Migrator\Config");
-            Directory.CreateDirectory(commonAppData);
-            this.settingsFilePath = Path.Combine(commonAppData, "settings.json");
+            Directory.CreateDirectory(PendingBatchManager.ConfigFolder);
+            this.settingsFilePath = Path.Combine(PendingBatchManager.ConfigFolder, "settings.json");
 
             // A missing file keeps the empty sections; an unreadable one is traced.
             try

@@ -58,10 +58,15 @@ namespace Cyverex.Migrator.ExchangeHybrid
         private string cacheFilePath;
         private List<PendingBatchConfiguration> pendingBatches = new List<PendingBatchConfiguration>();
 
+        /// <summary>
+        /// The folder of the service's files: this manager's batches.json and the settings.
+        /// </summary>
+        internal static readonly string ConfigFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), @"Cyverex Software\Migrator\Config");
+
         public PendingBatchManager()
         {
             // Shared application data, so every user of the machine sees the same batch file.
-            string commonAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), @"Cyverex Software\Migrator\Config");
+            string commonAppData = ConfigFolder;
             if (!Directory.Exists(commonAppData))
             {
                 Directory.CreateDirectory(commonAppData);
