@@ -38,7 +38,10 @@ namespace Cyverex.Migrator.Tests
             }
             finally
             {
-                Registry.LocalMachine.OpenSubKey(key, true).DeleteValue("LaunchUrl");
+                using (var launcherKey = Registry.LocalMachine.OpenSubKey(key, true))
+                {
+                    launcherKey.DeleteValue("LaunchUrl");
+                }
                 Directory.Delete(bin, true);
             }
         }
