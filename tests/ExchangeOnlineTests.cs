@@ -27,13 +27,13 @@ namespace Cyverex.Migrator.Tests
             engine = NewEngine(new NetworkCredential("admin@tenant", "pw"));
         }
 
-        private ExchangeHybridSyncEngine NewEngine(NetworkCredential credentials)
+        private ExchangeHybridSyncEngine NewEngine(NetworkCredential credentials, string defaultEmailDomain = "tenant.mail.test")
         {
             var result = new ExchangeHybridSyncEngine(new ExchangeHybridConfiguration
             {
                 ActiveDirectoryDomain = fixture.Domain,
                 MSOnlineCredentials = credentials,
-                DefaultEmailDomain = "tenant.mail.test",
+                DefaultEmailDomain = defaultEmailDomain,
             });
             result.Start();
             return result;
@@ -118,6 +118,27 @@ namespace Cyverex.Migrator.Tests
             var pending = Pending();
             Assert.Equal("Failed", pending.Status);
             Assert.Contains("already exists", pending.Message);
+        }
+
+        [Fact]
+        public void StartWithoutDefaultDomainMarksPendingBatchFailed()
+        {
+            var misconfigured = NewEngine(new NetworkCredential("admin@tenant", "pw"), null);
+            try
+            {
+                misconfigured.NewPendingMigrationBatch(name, Emails(1), null);
+                var id = misconfigured.QueryPendingMigrationBatches().Single(b => b.Name == name).Id;
+
+                // The scheduler would pick a batch left unchanged again at once, without end.
+                misconfigured.StartMigrationBatch(id);
+
+                Assert.Equal("Failed", misconfigured.QueryPendingMigrationBatches().Single(b => b.Id == id).Status);
+                misconfigured.DeleteMigrationBatch(id);
+            }
+            finally
+            {
+                misconfigured.Stop();
+            }
         }
 
         public void Dispose()

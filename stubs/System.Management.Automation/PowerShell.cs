@@ -41,12 +41,36 @@ namespace System.Management.Automation
         {
             if (Runspace?.RunspaceStateInfo.State != RunspaceState.Opened)
                 throw new RuntimeException("The runspace is not open.");
-            return Tenant.Run(command, parameters);
+            return Tenant.Run(command, parameters, Streams.Error);
         }
+
+        public PSDataStreams Streams { get; } = new PSDataStreams();
 
         public void Dispose()
         {
         }
+    }
+
+    public sealed class PSDataStreams
+    {
+        /// <summary>
+        /// The errors a remote command reports without throwing.
+        /// </summary>
+        public PSDataCollection<ErrorRecord> Error { get; } = new PSDataCollection<ErrorRecord>();
+    }
+
+    public class PSDataCollection<T> : Collection<T>
+    {
+    }
+
+    public class ErrorRecord
+    {
+        internal ErrorRecord(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception { get; }
     }
 
     public class PSObject
@@ -94,7 +118,7 @@ namespace System.Management.Automation
     }
 
     /// <summary>
-    /// Thrown for a failed connection or a failed remote command.
+    /// Thrown for a failed connection or a failed remote command, or carried by its error record.
     /// </summary>
     public class RuntimeException : SystemException
     {

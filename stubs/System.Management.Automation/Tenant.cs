@@ -30,7 +30,7 @@ namespace System.Management.Automation
         private static readonly List<Batch> batches = new List<Batch>();
         private static readonly List<User> users = new List<User>();
 
-        public static Collection<PSObject> Run(string command, Dictionary<string, object> parameters)
+        public static Collection<PSObject> Run(string command, Dictionary<string, object> parameters, PSDataCollection<ErrorRecord> errors)
         {
             lock (batches)
             {
@@ -41,7 +41,7 @@ namespace System.Management.Automation
                             .Where(e => (string)e["EndpointType"] == (string)parameters["Type"])
                             .Select(e => new PSObject("Identity", (string)e["Identity"])));
                     case "New-MigrationBatch":
-                        return NewBatch(parameters);
+                        return NewBatch(parameters, errors);
                     case "Get-MigrationBatch":
                         return Result(batches.Select(BatchObject));
                     case "Complete-MigrationBatch":
@@ -70,16 +70,20 @@ namespace System.Management.Automation
 
         /// <summary>
         /// The CSV's first line is its header (EmailAddress); each further line is one user. The
-        /// stand-in has no mailboxes to copy, so an auto-started batch is synced at once.
+        /// stand-in has no mailboxes to copy, so an auto-started batch is synced at once. A batch
+        /// that can't be made is reported as an error record, as the remote shell does.
         /// </summary>
-        private static Collection<PSObject> NewBatch(Dictionary<string, object> parameters)
+        private static Collection<PSObject> NewBatch(Dictionary<string, object> parameters, PSDataCollection<ErrorRecord> errors)
         {
             var name = (string)parameters["Name"];
-            if (batches.Any(b => b.Name == name))
-                throw new RuntimeException($"The migration batch '{name}' already exists.");
             var endpoint = (string)parameters["SourceEndpoint"];
-            if (!Endpoints().Any(e => (string)e["Identity"] == endpoint))
-                throw NotFound(endpoint);
+            var error = batches.Any(b => b.Name == name) ? new RuntimeException($"The migration batch '{name}' already exists.")
+                : !Endpoints().Any(e => (string)e["Identity"] == endpoint) ? NotFound(endpoint) : null;
+            if (error != null)
+            {
+                errors.Add(new ErrorRecord(error));
+                return Result();
+            }
 
             var batch = new Batch
             {

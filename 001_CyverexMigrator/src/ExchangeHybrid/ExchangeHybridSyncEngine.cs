@@ -23,8 +23,9 @@ namespace Cyverex.Migrator.ExchangeHybrid
     public class ExchangeHybridSyncEngine : IDisposable
     {
         /// <summary>
-        /// Serialises start, complete and delete of migration batches, so the scheduler thread and
-        /// callers never send overlapping batch commands.
+        /// Serialises every command on the shared runspace, which runs one pipeline at a time: start,
+        /// complete and delete of migration batches and the queries, from the scheduler thread and
+        /// callers alike.
         /// </summary>
         private object migrationBatchActionLock = new object();
 
@@ -88,6 +89,10 @@ namespace Cyverex.Migrator.ExchangeHybrid
                     }
                     msOnlineRS = null;
                 }
+            }
+            if (domainRootDE != null)
+            {
+                domainRootDE.Dispose();
             }
         }
 
@@ -254,13 +259,14 @@ namespace Cyverex.Migrator.ExchangeHybrid
         public IEnumerable<ExchangeHybridMailUser> QueryMailUsers(ExchangeHybridMailUserQuery query)
         {
             string[] ldapAttributes;
-            // The two attributes are added only when the caller names some. An empty list makes
-            // DirectorySearcher load every attribute, which still includes mail and displayName.
+            // The required attributes are added only when the caller names some. An empty list makes
+            // DirectorySearcher load every attribute, which still includes them.
             if (query.LdapAttributeNames != null && query.LdapAttributeNames.Length > 0)
             {
                 var requiredAttributes = new[]{
                     "mail",
                     "displayName",
+                    "msExchRecipientTypeDetails",
                 };
                 // query.LdapAttributeNames + requiredAttributes;
                 ldapAttributes = query.LdapAttributeNames.Union(requiredAttributes).ToArray();
@@ -328,6 +334,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                 return;
             }
 
+            lock (migrationBatchActionLock)
             using (PowerShell powerShell = PowerShell.Create())
             {
                 powerShell.Runspace = runspace;
@@ -362,16 +369,18 @@ namespace Cyverex.Migrator.ExchangeHybrid
             {
                 batchCache = null;
             }
-            if (batchCache == null)
+            // Read once into a local, because another caller may set the field to null at any time.
+            var cache = batchCache;
+            if (cache == null)
             {
                 // create new cache
-                batchCache = new HashSet<string>(QueryMigrationUsers().Select(r => r.Email), StringComparer.OrdinalIgnoreCase);
+                cache = batchCache = new HashSet<string>(QueryMigrationUsers().Select(r => r.Email), StringComparer.OrdinalIgnoreCase);
                 batchCacheExpires = DateTime.UtcNow.AddMinutes(1);
             }
 
-            lock (batchCache)
+            lock (cache)
             {
-                return batchCache.Contains(email);
+                return cache.Contains(email);
             }
         }
 
@@ -389,6 +398,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
             }
 
             var result = new List<ExchangeHybridMigrationUser>();
+            lock (migrationBatchActionLock)
             using (PowerShell powerShell = PowerShell.Create())
             {
                 powerShell.Runspace = runspace;
@@ -457,6 +467,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
             }
 
             var result = new List<ExchangeHybridMigrationBatch>();
+            lock (migrationBatchActionLock)
             using (PowerShell powerShell = PowerShell.Create())
             {
                 powerShell.Runspace = runspace;
@@ -526,11 +537,12 @@ namespace Cyverex.Migrator.ExchangeHybrid
         {
             lock (migrationBatchActionLock)
             {
-                // Without a connection, the pending batch stays queued and the scheduler tries it
-                // again later.
+                // Without a connection, the pending batch is marked Failed and stays queued, and the
+                // scheduler tries it again after the retry delay.
                 if (GetExchangeOnlineRunspace() == null)
                 {
                     Trace.TraceWarning("StartMigrationBatch - Office 365 connection is not ready - aborting");
+                    pendingBatches.SetBatchStatus(batchID, "Failed", "Office 365 connection is not ready");
                     return;
                 }
 
@@ -540,10 +552,14 @@ namespace Cyverex.Migrator.ExchangeHybrid
                     try
                     {
                         // The pending batch is removed only after a true result. A false result
-                        // leaves it queued and unchanged.
+                        // leaves it queued and marks it Failed.
                         if (CreateAndStartMigrationBatch(pendingBatch.BatchName, pendingBatch.EmailAddresses))
                         {
                             pendingBatches.DeletePendingBatch(batchID);
+                        }
+                        else
+                        {
+                            pendingBatches.SetBatchStatus(batchID, "Failed", "Office 365 connection, default email domain or migration endpoint is missing");
                         }
                     }
                     catch (Exception ex)
@@ -700,6 +716,11 @@ namespace Cyverex.Migrator.ExchangeHybrid
                         powerShell.AddParameter("AutoStart");
 
                     var results = powerShell.Invoke();
+                    // The remote command reports its errors as records instead of throwing.
+                    if (powerShell.Streams.Error.Count > 0)
+                    {
+                        throw powerShell.Streams.Error[0].Exception;
+                    }
                 }
             }
             // The cache is updated outside the batch lock. A brief mismatch only lasts until the
@@ -723,7 +744,9 @@ namespace Cyverex.Migrator.ExchangeHybrid
             // query.LdapAttributeNames + all attributes required for ExchangeHybridMailUser
             var result = new ExchangeHybridMailUser();
 
-            result.Type = query.UserType;
+            // Each user's own recipient type; a user without one takes the query's type.
+            var recipientTypeDetails = Convert.ToInt64(TryGetAttrValue(src, "msExchRecipientTypeDetails"));
+            result.Type = recipientTypeDetails == 1 ? ExchangeHybridMailUserType.OnPremises : recipientTypeDetails == 2147483648 ? ExchangeHybridMailUserType.ExchangeOnline : query.UserType;
             result.DN = LdapUtils.GetDNFromADsPath(src.Path);
             result.Email = TryGetAttrValue(src, "mail") as string;
             result.DisplayName = TryGetAttrValue(src, "displayName") as string;

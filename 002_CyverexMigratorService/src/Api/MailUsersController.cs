@@ -90,7 +90,7 @@ namespace Cyverex.Migrator.Service.Api {
             foreach (var hybridUser in ServiceApp.SyncEngine.QueryMailUsers(query)) {
                 // On-premises results skip users already in a batch cache, so they cannot be added
                 // to a second batch; online results are never filtered this way.
-                if (query.UserType != ExchangeHybridMailUserType.OnPremises || !ServiceApp.SyncEngine.IsEmailInBatchCache(hybridUser.Email)) {
+                if (hybridUser.Type != ExchangeHybridMailUserType.OnPremises || !ServiceApp.SyncEngine.IsEmailInBatchCache(hybridUser.Email)) {
                     result.Add(HybridMailUserToJson(hybridUser));
                 }
             }

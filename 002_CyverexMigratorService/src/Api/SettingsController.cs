@@ -63,6 +63,10 @@ namespace Cyverex.Migrator.Service.Api {
         /// default values.
         /// </summary>
         public IHttpActionResult Put(string id, [FromBody]JObject value) {
+            // An empty body binds to null.
+            if (value == null) {
+                return BadRequest();
+            }
             switch (id) {
                 case SettingIDs.ActiveDirectory:
                     serviceConfig.UpdateActiveDirectoryConnectionSettings(value.ToObject<ActiveDirectoryConnectionSettings>());
