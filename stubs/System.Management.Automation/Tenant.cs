@@ -76,14 +76,11 @@ namespace System.Management.Automation
         private static Collection<PSObject> NewBatch(Dictionary<string, object> parameters, PSDataCollection<ErrorRecord> errors)
         {
             var name = (string)parameters["Name"];
+            if (batches.Any(b => b.Name == name))
+                return Error(errors, new RuntimeException($"The migration batch '{name}' already exists."));
             var endpoint = (string)parameters["SourceEndpoint"];
-            var error = batches.Any(b => b.Name == name) ? new RuntimeException($"The migration batch '{name}' already exists.")
-                : !Endpoints().Any(e => (string)e["Identity"] == endpoint) ? NotFound(endpoint) : null;
-            if (error != null)
-            {
-                errors.Add(new ErrorRecord(error));
-                return Result();
-            }
+            if (!Endpoints().Any(e => (string)e["Identity"] == endpoint))
+                return Error(errors, NotFound(endpoint));
 
             var batch = new Batch
             {
@@ -124,6 +121,12 @@ namespace System.Management.Automation
         private static RuntimeException NotFound(object identity)
         {
             return new RuntimeException($"The operation couldn't be performed because object '{identity}' couldn't be found.");
+        }
+
+        private static Collection<PSObject> Error(PSDataCollection<ErrorRecord> errors, Exception exception)
+        {
+            errors.Add(new ErrorRecord(exception));
+            return Result();
         }
 
         private static JArray Endpoints()
