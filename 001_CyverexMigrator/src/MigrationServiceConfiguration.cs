@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Management.Automation;
 using System.Security.Principal;
 
 namespace Cyverex.Migrator

@@ -1,6 +1,5 @@
 using Microsoft.Exchange.WebServices.Data;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

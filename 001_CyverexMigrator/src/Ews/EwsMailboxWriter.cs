@@ -1,10 +1,6 @@
 using Microsoft.Exchange.WebServices.Data;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Cyverex.Migrator.Ews;
 
 namespace Cyverex.Migrator.Ews
 {

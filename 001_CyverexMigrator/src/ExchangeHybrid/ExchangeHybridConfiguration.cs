@@ -1,10 +1,4 @@
-using System.DirectoryServices;
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Newtonsoft.Json;
-using System.Security.AccessControl;
-using System.Security.Principal;
 
 namespace Cyverex.Migrator.ExchangeHybrid
 {

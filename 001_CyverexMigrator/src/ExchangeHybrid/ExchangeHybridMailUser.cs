@@ -1,9 +1,5 @@
-using Microsoft.Exchange.WebServices.Data;
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices;
-using Microsoft.Win32;
-using Cyverex.Migrator.ExchangeHybrid;
 
 namespace Cyverex.Migrator.ExchangeHybrid
 {

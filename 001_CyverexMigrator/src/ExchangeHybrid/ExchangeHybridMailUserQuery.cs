@@ -1,6 +1,3 @@
-using System.DirectoryServices;
-using System.Security.Cryptography;
-
 namespace Cyverex.Migrator.ExchangeHybrid
 {
     /// <summary>

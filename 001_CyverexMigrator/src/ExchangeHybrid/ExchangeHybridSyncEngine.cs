@@ -2,15 +2,12 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.DirectoryServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Security.Principal;
 #endregion
 
 namespace Cyverex.Migrator.ExchangeHybrid

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Cyverex.Migrator.ExchangeHybrid;
 using System.Diagnostics;
 
 namespace Cyverex.Migrator.ExchangeHybrid

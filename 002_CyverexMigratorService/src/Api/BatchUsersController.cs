@@ -1,12 +1,6 @@
 using System.Collections.Generic;
 
-
-
-using System.Web;
 using System.Web.Http;
-
-using System.Net.Http;
-using Cyverex.Migrator.ExchangeHybrid;
 
 namespace Cyverex.Migrator.Service.Api {
     public class BatchUsersController : ApiController {

@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-
-
-using System.Web;
 using System.Web.Http;
 
-using System.Net.Http;
 using Cyverex.Migrator.ExchangeHybrid;
 
 namespace Cyverex.Migrator.Service.Api {

@@ -1,10 +1,6 @@
-using System.Linq;
-
 using System.Diagnostics;
 using System.IO;
 
-
-using System.Web;
 using System.Web.Http;
 
 using System.Net;

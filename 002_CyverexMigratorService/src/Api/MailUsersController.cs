@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-
-
-using System.Web;
 using System.Web.Http;
 
-using System.Net.Http;
 using Cyverex.Migrator.ExchangeHybrid;
 
 namespace Cyverex.Migrator.Service.Api {

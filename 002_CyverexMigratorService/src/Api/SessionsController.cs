@@ -1,9 +1,5 @@
-using System.Web;
 using System.Web.Http;
 
-using System.Net.Http;
-using System.Web.Http.Controllers;
-using System.Security.Principal;
 using System.Security.Claims;
 
 namespace Cyverex.Migrator.Service.Api {

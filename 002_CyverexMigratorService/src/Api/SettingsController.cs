@@ -1,12 +1,7 @@
 using System.Collections.Generic;
 
-
-
-using System.Web;
 using System.Web.Http;
 
-using System.Net.Http;
-using System.Web.Http.Controllers;
 using Newtonsoft.Json.Linq;
 
 namespace Cyverex.Migrator.Service.Api {
