@@ -51,12 +51,12 @@ namespace Cyverex.Migrator.Ews
         /// </summary>
         public IEnumerable<EwsMailItem> ReadMailItems(EwsMailItemId[] itemIDs, int batchSize)
         {
-            int written = 0;
-            while (written < itemIDs.Length)
+            int exported = 0;
+            while (exported < itemIDs.Length)
             {
-                EwsMailItemId[] pageItemIDs = new EwsMailItemId[Math.Min(batchSize, itemIDs.Length - written)];
-                Array.Copy(itemIDs, written, pageItemIDs, 0, pageItemIDs.Length);
-                written += pageItemIDs.Length;
+                EwsMailItemId[] pageItemIDs = new EwsMailItemId[Math.Min(batchSize, itemIDs.Length - exported)];
+                Array.Copy(itemIDs, exported, pageItemIDs, 0, pageItemIDs.Length);
+                exported += pageItemIDs.Length;
 
                 var items = ReadMailItemsBatch(pageItemIDs);
                 foreach (var item in items) {
@@ -136,13 +136,13 @@ namespace Cyverex.Migrator.Ews
             }
 
             // Throws if two entries share a folder id.
-            var foldersDicitionary = allFolders.ToDictionary(t => t.SourceID);
+            var foldersDictionary = allFolders.ToDictionary(t => t.SourceID);
             foreach (var folderInfo in allFolders)
             {
                 EwsMailFolderInfo parent;
                 // The Inbox's own parent is not in the list, so it keeps a null Parent.
                 if (folderInfo.SourceParentID != null
-                    && foldersDicitionary.TryGetValue(folderInfo.SourceParentID, out parent))
+                    && foldersDictionary.TryGetValue(folderInfo.SourceParentID, out parent))
                 {
                     folderInfo.Parent = parent;
                 }

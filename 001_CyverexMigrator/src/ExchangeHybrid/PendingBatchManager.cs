@@ -54,7 +54,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
     /// </summary>
     public class PendingBatchManager
     {
-        private string cacheFilePath;
+        private string batchesFilePath;
         private List<PendingBatchConfiguration> pendingBatches = new List<PendingBatchConfiguration>();
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                 Directory.CreateDirectory(commonAppData);
             }
 
-            this.cacheFilePath = Path.Combine(commonAppData, "batches.json");
+            this.batchesFilePath = Path.Combine(commonAppData, "batches.json");
             // A missing file gives an empty list; an unreadable file is traced and also gives an
             // empty list.
             LoadPendingBatches();
@@ -196,7 +196,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
         private void StorePendingBatches()
         {
             // Overwrites the file in one call; callers hold the lock so writes do not interleave.
-            File.WriteAllText(this.cacheFilePath, JsonConvert.SerializeObject(this.pendingBatches));
+            File.WriteAllText(this.batchesFilePath, JsonConvert.SerializeObject(this.pendingBatches));
         }
 
         /// <summary>
@@ -212,13 +212,13 @@ namespace Cyverex.Migrator.ExchangeHybrid
                     .Where(t => t.PlannedStartTime.HasValue && t.PlannedStartTime.Value <= now)
                     .OrderBy(t => t.PlannedStartTime.Value).ToArray();
 
-                var unproccessedBatch = pendingBatchesScheduled
+                var unprocessedBatch = pendingBatchesScheduled
                     .Where(t => !t.LastErrorTime.HasValue)
                     .FirstOrDefault();
 
-                if (unproccessedBatch != null)
+                if (unprocessedBatch != null)
                 {
-                    return unproccessedBatch;
+                    return unprocessedBatch;
                 }
                 else
                 {
@@ -239,11 +239,11 @@ namespace Cyverex.Migrator.ExchangeHybrid
                 lock (pendingBatches)
                 {
                     this.pendingBatches.Clear();
-                    if (File.Exists(this.cacheFilePath))
+                    if (File.Exists(this.batchesFilePath))
                     {
                         this.pendingBatches.AddRange(
                             JsonConvert.DeserializeObject<PendingBatchConfiguration[]>(
-                                File.ReadAllText(this.cacheFilePath)));
+                                File.ReadAllText(this.batchesFilePath)));
                     }
                 }
             }
