@@ -23,8 +23,7 @@ namespace Cyverex.Migrator.Ews
         {
             this.connectionInfo = connectionInfo;
 
-            ExchangeVersion exchangeVersion = ExchangeVersion.Exchange2013;
-            this.service = new ExchangeService(exchangeVersion);
+            this.service = new ExchangeService(ExchangeVersion.Exchange2013);
             this.service.Url = connectionInfo.EwsUri;
             this.service.ImpersonatedUserId = connectionInfo.ImpersonatedUser;
 
@@ -58,8 +57,7 @@ namespace Cyverex.Migrator.Ews
                 Array.Copy(itemIDs, exported, pageItemIDs, 0, pageItemIDs.Length);
                 exported += pageItemIDs.Length;
 
-                var items = ReadMailItemsBatch(pageItemIDs);
-                foreach (var item in items) {
+                foreach (var item in ReadMailItemsBatch(pageItemIDs)) {
                     yield return item;
                 }
             }

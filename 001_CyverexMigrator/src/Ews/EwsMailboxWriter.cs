@@ -18,8 +18,7 @@ namespace Cyverex.Migrator.Ews
         {
             this.connectionInfo = connectionInfo;
 
-            ExchangeVersion exchangeVersion = ExchangeVersion.Exchange2013;
-            this.service = new ExchangeService(exchangeVersion);
+            this.service = new ExchangeService(ExchangeVersion.Exchange2013);
             this.service.Url = connectionInfo.EwsUri;
             // Every request runs as this user, so the Inbox bound below is that user's Inbox.
             this.service.ImpersonatedUserId = connectionInfo.ImpersonatedUser;
@@ -38,8 +37,7 @@ namespace Cyverex.Migrator.Ews
 
             // Binds once up front; a missing mailbox or bad credentials fail here, in the
             // constructor, rather than on the first write.
-            Folder inboxFolder = Folder.Bind(service, WellKnownFolderName.Inbox, PropertySet.IdOnly);
-            this.inboxFolderID = inboxFolder.Id;
+            this.inboxFolderID = Folder.Bind(service, WellKnownFolderName.Inbox, PropertySet.IdOnly).Id;
 
         }
 

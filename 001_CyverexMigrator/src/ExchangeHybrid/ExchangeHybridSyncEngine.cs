@@ -120,7 +120,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                         if (nextBatchConfig.LastErrorTime != null)
                         {
                             // wait for 3 minutes before retrying failed batch
-                            if ((DateTime.UtcNow - nextBatchConfig.LastErrorTime.Value).Ticks < TimeSpan.FromMinutes(3).Ticks)
+                            if (DateTime.UtcNow - nextBatchConfig.LastErrorTime.Value < TimeSpan.FromMinutes(3))
                                 break;
                         }
 
@@ -177,7 +177,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
         {
             if (config.MSOnlineCredentials == null || string.IsNullOrEmpty(config.MSOnlineCredentials.UserName) || string.IsNullOrEmpty(config.MSOnlineCredentials.Password))
             {
-                System.Diagnostics.Trace.TraceWarning("Office 365 connection parameters are not specified - skipping Exchange 365 connection");
+                Trace.TraceWarning("Office 365 connection parameters are not specified - skipping Exchange 365 connection");
                 return null;
             }
             // After a failed attempt, returns null for 30 seconds without connecting, so repeated
@@ -339,7 +339,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                     .AddParameter("Identity", email)
                     .AddParameter("Confirm", false);
 
-                var results = powerShell.Invoke();
+                powerShell.Invoke();
                 // The cache field is read once into a local, because IsEmailInBatchCache may set
                 // the field to null or replace it at any time.
                 var cache = batchCache;
@@ -587,7 +587,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                         .AddParameter("Identity", batchID.ToString())
                         .AddParameter("Confirm", false);
 
-                    var results = powerShell.Invoke();
+                    powerShell.Invoke();
                 }
             }
         }
@@ -619,7 +619,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                         .AddParameter("Identity", batchID.ToString())
                         .AddParameter("Confirm", false);
 
-                    var results = powerShell.Invoke();
+                    powerShell.Invoke();
                 }
             }
         }
@@ -712,7 +712,7 @@ namespace Cyverex.Migrator.ExchangeHybrid
                         // created.
                         powerShell.AddParameter("AutoStart");
 
-                    var results = powerShell.Invoke();
+                    powerShell.Invoke();
                     // The remote command reports its errors as records instead of throwing.
                     if (powerShell.Streams.Error.Count > 0)
                     {

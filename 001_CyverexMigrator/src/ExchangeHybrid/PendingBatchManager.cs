@@ -65,13 +65,12 @@ namespace Cyverex.Migrator.ExchangeHybrid
         public PendingBatchManager()
         {
             // Shared application data, so every user of the machine sees the same batch file.
-            string commonAppData = ConfigFolder;
-            if (!Directory.Exists(commonAppData))
+            if (!Directory.Exists(ConfigFolder))
             {
-                Directory.CreateDirectory(commonAppData);
+                Directory.CreateDirectory(ConfigFolder);
             }
 
-            this.batchesFilePath = Path.Combine(commonAppData, "batches.json");
+            this.batchesFilePath = Path.Combine(ConfigFolder, "batches.json");
             // A missing file gives an empty list; an unreadable file is traced and also gives an
             // empty list.
             LoadPendingBatches();

@@ -32,7 +32,7 @@ namespace Cyverex.Migrator.Service.Api {
             // planned batch lands after past ones.
             foreach (var batch in queryResult.OrderBy(batch => {
                 if (batch.Status == "Created") {
-                    return batch.PlannedStartTime.HasValue ? batch.PlannedStartTime.GetValueOrDefault() : defaultEffectiveDate;
+                    return batch.PlannedStartTime ?? defaultEffectiveDate;
                 }
                 else {
                     return batch.Created;

@@ -15,8 +15,7 @@ namespace Cyverex.Migrator.Service.Api {
             // Flushes pending trace output so the snapshot includes the latest entries.
             Trace.Flush();
             // Copies the log buffer so the response does not share the live stream.
-            var arr = ServiceApp.debugStream.ToArray();
-            result.Content = new StreamContent(new MemoryStream(arr));
+            result.Content = new StreamContent(new MemoryStream(ServiceApp.debugStream.ToArray()));
             result.Content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
 
             return result;
